@@ -55,8 +55,12 @@ namespace XMLParser
             foreach(XmlNode mediaPackage in mediaList)
             {
                 // A non-element child such as a comment or whitespace node has null Attributes,
-                // and the loop below would then throw.
+                // and is skipped like any entry that is not an Expanded package.
                 var packageAttributes = mediaPackage.Attributes;
+                if (packageAttributes == null)
+                {
+                    continue;
+                }
                 string packagePath = "";
                 string packageName = "";
                 string packageType = "";

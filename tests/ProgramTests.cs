@@ -61,13 +61,16 @@ namespace XMLParser.Tests
             Assert.EndsWith("Press any key to exit...\n", output);
         }
 
-        [Fact]
-        public void ExpandedPackagesBecomeCaptureLines()
+        // Between the two Expanded packages stands another package, or a comment; neither gives a line.
+        [Theory]
+        [InlineData("<Package Id=\"Skip\" PackageType=\"Compressed\" PackagePath=\"P2\" />")]
+        [InlineData("<!-- a comment -->")]
+        public void ExpandedPackagesBecomeCaptureLines(string otherChild)
         {
             string folder = MakeFolder(
                 "<ActionList><Media>" +
                 "<Package Id=\"Foo\" PackageType=\"Expanded\" PackagePath=\"P1\" />" +
-                "<Package Id=\"Skip\" PackageType=\"Compressed\" PackagePath=\"P2\" />" +
+                otherChild +
                 "<Package Id=\"Bar\" PackageType=\"Expanded\" PackagePath=\"P3\" />" +
                 "</Media></ActionList>");
 
