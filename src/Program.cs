@@ -150,7 +150,7 @@ namespace XMLParser
             foreach(XmlNode mediaNode in mediaChildList)
             {
                 var	attributeList = mediaNode.Attributes;
-                if(attributeList.Count < 1)
+                if(attributeList == null || attributeList.Count < 1)
                 {
                     Console.WriteLine(string.Format("\"{0}\" did not contain any attributes, skipping", mediaNode.Name));
                     continue;
@@ -195,7 +195,7 @@ namespace XMLParser
             foreach (XmlNode mediaNode in mediaChildList)
             {
                 var attributeList = mediaNode.Attributes;
-                if (attributeList.Count < 1)
+                if (attributeList == null || attributeList.Count < 1)
                 {
                     Console.WriteLine(string.Format("\"{0}\" did not contain any attributes, skipping", mediaNode.Name));
                     continue;
@@ -234,7 +234,7 @@ namespace XMLParser
             foreach (XmlNode downloadNode in downloadChildList)
             {
                 var attributeList = downloadNode.Attributes;
-                if (attributeList.Count < 1)
+                if (attributeList == null || attributeList.Count < 1)
                 {
                     Console.WriteLine(string.Format("\"{0}\" did not contain any attributes, skipping", downloadNode.Name));
                     continue;
