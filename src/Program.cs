@@ -98,15 +98,13 @@ namespace XMLParser
                 }
             }
 
-            string cmd = "";
             // Everything written to standard output forms the batch script, so only batch text
             // should be printed after this point.
             Console.WriteLine("@echo off");
             foreach (var sc in shellCommands)
             {
-                cmd = sc.CreateCommand();
                 // Each command is followed by a blank line in the output.
-                Console.WriteLine(string.Format("{0}\n",cmd));
+                Console.WriteLine(string.Format("{0}\n", sc.CreateCommand()));
             }
         }
 
